@@ -165,7 +165,7 @@ namespace Jalvivex.Launcher.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    CodeErreur = ErrorCode.LauncherUpdateFailed; StatusDetail = ex.Message;
+                    CodeErreur = ErrorCode.UpdaterFailed; StatusDetail = ex.Message;
                 }
             }
 
@@ -259,52 +259,52 @@ namespace Jalvivex.Launcher.ViewModels
         }
 
         /// <summary>
-        /// Every other state, including ClientError and ReadyToPlay, falls through to "Jouer".
+        /// Every other state, including Erreur and Ready, falls through to "Jouer".
         /// </summary>
         public string TexteBoutonPrincipal => _machine.Current switch
         {
-            LauncherState.NotInstalled          => "Installer",
-            LauncherState.CheckingFiles         => "Vérification…",
-            LauncherState.DownloadingClient     => "Téléchargement…",
-            LauncherState.DownloadPaused        => "Reprendre",
-            LauncherState.InstallingClient      => "Installation…",
-            LauncherState.Repairing             => "Réparation…",
-            LauncherState.UpdatingClient        => "Mise à jour…",
-            LauncherState.RealmOffline          => "Serveur hors ligne",
+            LauncherState.NonInstalle           => "Installer",
+            LauncherState.Verification          => "Vérification…",
+            LauncherState.Telechargement        => "Téléchargement…",
+            LauncherState.Pause                 => "Reprendre",
+            LauncherState.Installation          => "Installation…",
+            LauncherState.Reparation            => "Réparation…",
+            LauncherState.MiseAJourLauncher     => "Mise à jour…",
+            LauncherState.ServeurHorsLigne      => "Serveur hors ligne",
             _                                   => "Jouer",
         };
 
         /// <summary>
-        /// "is ... or ..." is a single pattern, so this means NotInstalled, DownloadPaused, or
-        /// ReadyToPlay when launching is allowed.
+        /// "is ... or ..." is a single pattern, so this means NonInstalle, Pause, or
+        /// Ready when launching is allowed.
         /// </summary>
         public bool BoutonPrincipalActif => _machine.Current is
-            LauncherState.NotInstalled or LauncherState.DownloadPaused
-            || (_machine.Current == LauncherState.ReadyToPlay && _machine.CanLaunchGame);
+            LauncherState.NonInstalle or LauncherState.Pause
+            || (_machine.Current == LauncherState.Ready && _machine.CanLaunchGame);
 
         // Vrai pendant que le travail tourne.
         public bool EnCours => _machine.Current is
-            LauncherState.CheckingFiles or LauncherState.DownloadingClient
-            or LauncherState.InstallingClient or LauncherState.Repairing or LauncherState.UpdatingClient;
+            LauncherState.Verification or LauncherState.Telechargement
+            or LauncherState.Installation or LauncherState.Reparation or LauncherState.MiseAJourLauncher;
 
         // Pause visible pendant le transfert seulement.
         public Visibility PauseVisible =>
-            _machine.Current is LauncherState.DownloadingClient or LauncherState.DownloadPaused
+            _machine.Current is LauncherState.Telechargement or LauncherState.Pause
                 ? Visibility.Visible : Visibility.Collapsed;
 
         // Le bloc de transfert suit la même règle que la pause.
         public Visibility TransfertVisible => PauseVisible;
 
         public Visibility ErreurVisible =>
-            _machine.Current == LauncherState.ClientError ? Visibility.Visible : Visibility.Collapsed;
+            _machine.Current == LauncherState.Erreur ? Visibility.Visible : Visibility.Collapsed;
         public Visibility EtatNormalVisible =>
-            _machine.Current == LauncherState.ClientError ? Visibility.Collapsed : Visibility.Visible;
+            _machine.Current == LauncherState.Erreur ? Visibility.Collapsed : Visibility.Visible;
 
         /// <summary>
         /// A new brush is built on each read. PropertyChanged for this property is raised only by
         /// NotifierEtatDerive.
         /// </summary>
-        public Brush PinceauBarre => _machine.Current == LauncherState.ReadyToPlay
+        public Brush PinceauBarre => _machine.Current == LauncherState.Ready
             ? new SolidColorBrush(Color.FromRgb(0x1D, 0x9E, 0x75))   // ready
             : new SolidColorBrush(Color.FromRgb(0x7F, 0x77, 0xDD));  // info
 
@@ -383,11 +383,11 @@ namespace Jalvivex.Launcher.ViewModels
         // Libellé court affiché à côté du code.
         private static string LibelleCourt(ErrorCode code) => code switch
         {
-            ErrorCode.ManifestSignatureMissing => "signature du manifest absente",
-            ErrorCode.ManifestSignatureInvalid => "signature du manifest invalide",
-            ErrorCode.DiskSpaceLow => "espace disque insuffisant",
-            ErrorCode.ServerUnreachable => "serveur injoignable",
-            ErrorCode.HttpsRequired => "connexion non sécurisée",
+            ErrorCode.SignatureMissing => "signature du manifest absente",
+            ErrorCode.SignatureInvalid => "signature du manifest invalide",
+            ErrorCode.DiskFull => "espace disque insuffisant",
+            ErrorCode.NetworkUnreachable => "serveur injoignable",
+            ErrorCode.HttpInsecureRefused => "connexion non sécurisée",
             ErrorCode.ClientIncompatible => "client non compatible",
             ErrorCode.FileLocked => "fichier verrouillé",
             _ => "erreur",
@@ -482,6 +482,9 @@ namespace Jalvivex.Launcher.ViewModels
             return $"{v:0.#} Go";
         }
     }
+
+    // Une actualité du CMS telle que la liste l'affiche.
+    public sealed record Actualite(string Etiquette, string Titre, string Url, int Id);
 
     public sealed class RelayCommand : ICommand
     {

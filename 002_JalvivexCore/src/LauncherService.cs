@@ -197,7 +197,7 @@ public sealed class LauncherService : IDisposable
             // A recorded ReleaseId means a client was installed before, so missing files count as
             // a repair rather than a first download.
             var isRepair = LocalState.Load(_options.ClientRoot).ReleaseId is not null;
-            Machine.TransitionTo(isRepair ? LauncherState.Repair : LauncherState.DownloadRequired);
+            Machine.TransitionTo(isRepair ? LauncherState.Reparation : LauncherState.Telechargement);
             steps?.Report(new StepUpdate(Machine.Current, $"{broken.Count} fichiers à récupérer"));
 
             using var downloader = new ObjectDownloader(
@@ -213,7 +213,7 @@ public sealed class LauncherService : IDisposable
             {
                 // Errors may be empty even when RunAsync reports failure, so a generic detail is
                 // used as the fallback.
-                var detail = downloader.Errors.FirstOrDefault().error ?? "échec du téléchargement";
+                var detail = downloader.Errors.FirstOrDefault().Error ?? "échec du téléchargement";
                 Fail(steps, ErrorCode.CdnObjectMissing, detail);
                 return false;
             }

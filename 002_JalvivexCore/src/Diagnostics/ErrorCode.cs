@@ -33,6 +33,42 @@ public enum ErrorCode
     RealmMaintenance = 5002,
 
     AnotherInstanceRunning = 6001,
+    GameLaunchFailed = 6002,
+
+    None = 0,
+
+    NetworkTimeout = 101,
+    CdnObjectMissing = 103,
+    CdnRangeUnsupported = 104,
+
+    TlsHandshakeFailed = 200,
+    TlsCertificateInvalid = 201,
+
+    DiskWriteFailed = 301,
+    PathTooLong = 304,
+
+    ManifestUnreachable = 400,
+    ManifestMalformed = 401,
+    ManifestSchemaUnsupported = 402,
+    ManifestPathRejected = 403,
+
+    /// <summary>
+    /// The 410s leave a gap after the manifest codes and keep signature errors apart from them.
+    /// </summary>
+    SignatureAlgorithmUnexpected = 413,
+
+    HashMismatchChunk = 501,
+    ExtractionFailed = 502,
+    ArchiveTooLarge = 503,
+
+    /// <summary>
+    /// The 800 range mixes rollback, updater and single-instance failures; the values are fixed
+    /// even where the grouping looks loose.
+    /// </summary>
+    RollbackPerformed = 800,
+    RollbackFailed = 801,
+
+    UpdaterFailed = 802,
 }
 
 /// <summary>Mise en forme d'affichage des codes d'erreur.</summary>
