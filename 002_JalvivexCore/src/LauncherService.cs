@@ -96,10 +96,12 @@ public sealed class LauncherService : IDisposable
         {
             return await RunAsync(steps, download, cancellation);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
-            // Cancellation is not reported as an error, so LastError and the state machine stay as
-            // they were when it happened.
+            // The caller's own cancellation is not reported as an error, so LastError stays as it
+            // was. A download cancelled this way stops in Pause, from which a new refresh resumes it;
+            // a request timeout is not the caller's and ends in Erreur below.
+            if (Machine.Current == LauncherState.Telechargement) Machine.TransitionTo(LauncherState.Pause);
             return false;
         }
         catch (Exception exception)
@@ -124,6 +126,8 @@ public sealed class LauncherService : IDisposable
             return false;
         }
 
+        // Pause leads back to Verification only through Telechargement: the paused download resumes.
+        if (Machine.Current == LauncherState.Pause) Machine.TransitionTo(LauncherState.Telechargement);
         Machine.TransitionTo(LauncherState.Verification);
         steps?.Report(new StepUpdate(Machine.Current, "Récupération du manifest"));
 
@@ -194,9 +198,9 @@ public sealed class LauncherService : IDisposable
         var broken = verified.NeedsDownload();
         if (broken.Count > 0)
         {
-            // A recorded ReleaseId means a client was installed before, so missing files count as
-            // a repair rather than a first download.
-            var isRepair = LocalState.Load(_options.ClientRoot).ReleaseId is not null;
+            // A recorded, non-empty ReleaseId means a client was installed before, so missing files
+            // count as a repair rather than a first download.
+            var isRepair = !string.IsNullOrEmpty(LocalState.Load(_options.ClientRoot).ReleaseId);
             Machine.TransitionTo(isRepair ? LauncherState.Reparation : LauncherState.Telechargement);
             steps?.Report(new StepUpdate(Machine.Current, $"{broken.Count} fichiers à récupérer"));
 
