@@ -64,6 +64,9 @@ namespace Jalvivex.Launcher.ViewModels
             CommandeDiagnostic = new RelayCommand(_ => CopierDiagnostic());
             CommandeParametres = new RelayCommand(_ =>
             {
+                // Les réglages s'ouvrent dans l'éditeur associé ; ils s'appliquent au démarrage suivant.
+                try { Process.Start(new ProcessStartInfo { FileName = Parametres.Fichier, UseShellExecute = true }); }
+                catch (Exception ex) { StatusDetail = ex.Message; }
             });
             CommandeCompte = new RelayCommand(_ => Ouvrir(_cms?.AccountUrl));
 
