@@ -64,7 +64,7 @@ public static class StubServer
     /// <summary>The address a started server listens on, e.g. https://127.0.0.1:8443.</summary>
     public static string Url(WebApplication app) =>
         app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
-            .Features.Get<IServerAddressesFeature>()!.Addresses.First().Replace("[::1]", "127.0.0.1");
+            .Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
     private static CmsData Read(string cmsFile) =>
         JsonSerializer.Deserialize<CmsData>(File.ReadAllBytes(cmsFile), Json) ?? new CmsData();
