@@ -62,7 +62,7 @@ public enum ErrorCode
     ArchiveTooLarge = 503,
 
     /// <summary>
-    /// The 800 range mixes rollback, updater and single-instance failures; the values are fixed
+    /// The 800 range mixes rollback and updater failures; the values are fixed
     /// even where the grouping looks loose.
     /// </summary>
     RollbackPerformed = 800,
