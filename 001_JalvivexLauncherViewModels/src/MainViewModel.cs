@@ -198,6 +198,8 @@ namespace Jalvivex.Launcher.ViewModels
             ArticleEnChargement = true;
 
             Article? article = await _cms.ArticleAsync(actualite.Id);
+            // Another article opened while this one loaded: it alone fills the view.
+            if (_urlArticleCourant != actualite.Url) return;
             ArticleEnChargement = false;
             // When the article cannot be fetched, the frame collapses (both fields empty) and the
             // browser opens instead.

@@ -72,8 +72,16 @@ try
                 $"le nouveau launcher s'est arrete immediatement (code {smoke?.ExitCode})");
 
         Log("mise a jour reussie");
-        Directory.Delete(backup, true);
-        Directory.Delete(source, true);
+        try
+        {
+            Directory.Delete(backup, true);
+            Directory.Delete(source, true);
+        }
+        catch (Exception cleanupEx) when (cleanupEx is IOException or UnauthorizedAccessException)
+        {
+            // The new launcher already runs: a leftover folder does not undo the update.
+            Log($"nettoyage incomplet : {cleanupEx.Message}");
+        }
         return 0;
     }
     catch (Exception ex)

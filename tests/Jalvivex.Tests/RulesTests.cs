@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Jalvivex.Core.Install;
 using Jalvivex.Core.Manifest;
 using Jalvivex.Core.Paths;
@@ -118,5 +119,18 @@ public sealed class RulesTests : IDisposable
         Assert.Equal("ancien a", File.ReadAllText(Path.Combine(root, "a.txt")));
         Assert.False(File.Exists(Path.Combine(root, "b.txt")));
         Assert.False(File.Exists(Path.Combine(root, "c.txt")));
+
+        // An obsolete file that can't be deleted (chattr +i, as a file another program holds), after another was: both stay.
+        File.WriteAllText(Path.Combine(root, "old.dll"), "ancien dll");
+        var locked = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "sub")).FullName, "locked.dll");
+        File.WriteAllText(locked, "verrouille");
+        Process.Start("chattr", ["+i", locked]).WaitForExit();
+        var obsolete = manifest with { Obsolete = ["*.dll", "sub/*.dll"] };
+
+        Assert.Throws<InstallException>(() => new Installer(root, obsolete).Install(["a.txt", "b.txt"], checkSpace: false));
+        Process.Start("chattr", ["-i", locked]).WaitForExit();
+
+        Assert.Equal("ancien dll", File.ReadAllText(Path.Combine(root, "old.dll")));
+        Assert.Equal("ancien a", File.ReadAllText(Path.Combine(root, "a.txt")));
     }
 }

@@ -44,6 +44,15 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("2.0", File.ReadAllText(Path.Combine(target, "version.txt")));
         Assert.False(Directory.Exists(target + ".ancien"));
         Assert.False(Directory.Exists(source));
+
+        // A staged file that can't be deleted leaves the update done.
+        source = Folder("staged-verrouille", 0, "3.0");
+        Process.Start("chattr", ["+i", Path.Combine(source, "version.txt")]).WaitForExit();
+        code = RunUpdater("--source=" + source, "--target=" + target, "--relaunch=" + Path.Combine(target, "launcher.sh"));
+        Process.Start("chattr", ["-i", Path.Combine(source, "version.txt")]).WaitForExit();
+
+        Assert.Equal(0, code);
+        Assert.Equal("3.0", File.ReadAllText(Path.Combine(target, "version.txt")));
     }
 
     [Fact]

@@ -135,12 +135,19 @@ public sealed class Installer(string root, ReleaseManifest manifest)
                     File.Copy(destination, backupFile, overwrite: true);
                 }
 
-                Assemble(entry, destination);
+                try { Assemble(entry, destination); }
+                catch
+                {
+                    // A half-written temporary beside the destination does not survive the failure.
+                    if (File.Exists(destination + ".wmxnew")) File.Delete(destination + ".wmxnew");
+                    throw;
+                }
                 report.Written.Add(path);
             }
 
             // Obsolete removal runs inside the try so its failures also roll back written files.
-            report.Removed.AddRange(RemoveObsolete());
+            // Each removal enters the report as it happens, so a later failure restores it too.
+            RemoveObsolete(report.Removed);
         }
         catch (Exception error) // Any failure: return to the previous state, leave no half version.
         {
@@ -166,9 +173,8 @@ public sealed class Installer(string root, ReleaseManifest manifest)
         return report;
     }
 
-    private List<string> RemoveObsolete()
+    private List<string> RemoveObsolete(List<string> removed)
     {
-        List<string> removed = new();
         // Wildcards are replaced by a plain segment only to test the pattern's shape; the original
         // pattern is kept for matching.
         List<string> patterns = manifest.Obsolete
