@@ -1,6 +1,3 @@
-using System.Buffers;
-using Jalvivex.Core.Manifest;
-
 namespace Jalvivex.Core.Download;
 
 /// <summary>
