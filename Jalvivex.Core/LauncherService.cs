@@ -11,7 +11,7 @@ using Jalvivex.Core.Verify;
 namespace Jalvivex.Core;
 
 /// <summary>
-/// Etam du flux global : manifest → verification → telechargement → install → ready. Reste pure (pas d'UI).
+/// Etapes du flux global : manifest → verification → telechargement → install → ready. Reste pure (pas d'UI).
 /// </summary>
 public sealed record LauncherOptions
 {
@@ -21,7 +21,7 @@ public sealed record LauncherOptions
     /// <summary>Base du canal (chemins d'objets).</summary>
     public required string ChannelUrl { get; init; }
 
-    /// <summary>Cle publique Ed25519 en base64.</summary>
+    /// <summary>Cle publique ECDSA P-256 (SPKI DER) en base64.</summary>
     public required string PublicKeyBase64 { get; init; }
 
     /// <summary>Version du launcher en cours.</summary>

@@ -3,7 +3,7 @@ namespace Jalvivex.Core.Diagnostics;
 /// <summary>
 /// Codes d'erreur canoniques du launcher : même numéro partout. Ne jamais renuméroter.
 /// <para>
-/// Affichage : {@c WMX-1003} — toujours préfixé, jamais le numéro nu.
+/// Affichage : <c>WMX-1003</c> — toujours préfixé, jamais le numéro nu.
 /// </para>
 /// </summary>
 public enum ErrorCode

@@ -7,13 +7,13 @@ namespace Jalvivex.Core.Download;
 
 /// <summary>
 /// Téléchargement <strong>objet par objet</strong> de contenu adressé par hash (pas d'archive
-/// intermédiaire). Contenu-agnostique — {@code files/} et {@code chunks/} se téléchargent
+/// intermédiaire). Contenu-agnostique — <c>files/</c> et <c>chunks/</c> se téléchargent
 /// exactement pareil.
 ///
 /// <para>
 /// Reprise par volume partiel : chaque objet en attente télécharge vers
-/// {@code .jalvivex/staging/<sha256>.part} ; au redémarrage, ce fichier est repris avec
-/// {@code Range: bytes=N-}. Un objet commun à plusieurs fichiers n'est planifié qu'une fois.
+/// <c>.jalvivex/staging/&lt;sha256&gt;.part</c> ; au redémarrage, ce fichier est repris avec
+/// <c>Range: bytes=N-</c>. Un objet commun à plusieurs fichiers n'est planifié qu'une fois.
 /// </para>
 /// </summary>
 public sealed class ObjectDownloader : IDisposable
@@ -120,7 +120,7 @@ public sealed class ObjectDownloader : IDisposable
         => needed.Where(o => !File.Exists(ObjectPath(o))).ToList();
 
     /// <summary>
-    /// Télécharge en parallèle les objets manquants. Retourne {@code true} si tout est présent
+    /// Télécharge en parallèle les objets manquants. Retourne <c>true</c> si tout est présent
     /// et vérifié à l'issue ; les échecs sont dans <see cref="Errors"/>.
     /// </summary>
     public async Task<bool> RunAsync(
@@ -265,7 +265,7 @@ public sealed class ObjectDownloader : IDisposable
         progress?.Report(state);
     }
 
-    /// <summary>Supprime les partiels inutiles ({@code keep} = hashes encore attendus).</summary>
+    /// <summary>Supprime les partiels inutiles (<paramref name="keep"/> = hashes encore attendus).</summary>
     public int CleanupStaging(ISet<string>? keep = null)
     {
         int removed = 0;

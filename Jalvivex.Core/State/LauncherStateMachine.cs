@@ -1,7 +1,7 @@
 namespace Jalvivex.Core.State;
 
 /// <summary>
-/// Machine à états du launcher (SPEC §17). Source de vérité unique, exposée à l'UI via le binding de
+/// Machine à états du launcher. Source de vérité unique, exposée à l'UI via le binding de
 /// l'application. Le bouton « Jouer » ne s'active que dans <see cref="LauncherState.Ready"/>.
 /// </summary>
 public sealed class LauncherStateMachine

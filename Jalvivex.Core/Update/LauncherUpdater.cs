@@ -9,7 +9,7 @@ using Jalvivex.Core.Crypto;
 namespace Jalvivex.Core.Update;
 
 /// <summary>
-/// Manifeste launcher (SPEC §9.2), servi signé (SPEC §6.5). C'est dans ce fichier que
+/// Manifeste launcher, servi signé. C'est dans ce fichier que
 /// réside l'autorité : les binaires téléchargés ne sont exécutés qu'après vérification de leur hash.
 /// </summary>
 public sealed record LauncherRelease
@@ -24,7 +24,7 @@ public sealed record LauncherRelease
 public sealed record UpdateCheck(bool Available, LauncherRelease? Release, string? Reason);
 
 /// <summary>
-/// Mise à jour du launcher (SPEC §9.2) : vérification d'un descripteur signé, téléchargement de l'archive,
+/// Mise à jour du launcher : vérification d'un descripteur signé, téléchargement de l'archive,
 /// contrôle SHA-256, extraction dans un dossier de staging, puis passage la main à l'updater externe.
 /// Le launcher ne remplace jamais ses propres fichiers en cours d'exécution (Windows verrouille les .dll chargées).
 /// </summary>

@@ -8,7 +8,7 @@ namespace Jalvivex.Core.Verify;
 
 /// <summary>
 /// État local mémoïsé après une vérification réussie (pas un état autoritaire : le manifeste force toujours
-/// la revérification des entrées référencées, cf. SPEC §6.4).
+/// la revérification des entrées référencées).
 /// Stocké dans <c>.jalvivex/state.json</c>.
 /// </summary>
 public sealed record LocalState
@@ -53,7 +53,7 @@ public sealed record LocalState
 }
 
 /// <summary>
-/// Résultat d'une vérification d'installation (SPEC §7.8).
+/// Résultat d'une vérification d'installation.
 /// </summary>
 public sealed class VerifyReport
 {
@@ -64,7 +64,7 @@ public sealed class VerifyReport
     public List<string> Missing { get; } = new();
     public List<string> Corrupted { get; } = new();
 
-    /// <summary>Fichiers présents mais plus attendus par le manifeste : à supprimer (SPEC §8.5).</summary>
+    /// <summary>Fichiers présents mais plus attendus par le manifeste : à supprimer.</summary>
     public List<string> ObsoletePresent { get; } = new();
 
     public bool IsClean => Missing.Count == 0 && Corrupted.Count == 0;
@@ -83,9 +83,9 @@ public static class InstallationVerifier
     }
 
     /// <summary>
-    /// Vérifie l'installation contre le manifeste (SPEC §6.4) : critiques hashées toujours, non critiques
+    /// Vérifie l'installation contre le manifeste : critiques hashées toujours, non critiques
     /// hashées une fois puis prouvées par taille + mtime. Le mode <paramref name="full"/> recalcule tout
-    /// (vérification complète, SPEC §18.7).
+    /// (vérification complète).
     /// </summary>
     public static VerifyReport Verify(string root, ReleaseManifest manifest, bool full = false,
         CancellationToken cancellation = default)
@@ -154,7 +154,7 @@ public static class InstallationVerifier
 
     /// <summary>
     /// Enregistre l'état local après vérification réussie : les fichiers <em>garantis conformes au manifeste</em>
-    /// (post-vérification / post-installation) reçoivent leur mtime (SPEC §6.4).
+    /// (post-vérification / post-installation) reçoivent leur mtime.
     /// </summary>
     public static LocalState Record(string root, ReleaseManifest manifest)
     {

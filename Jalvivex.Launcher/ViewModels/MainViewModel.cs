@@ -151,7 +151,7 @@ namespace Jalvivex.Launcher.ViewModels
             });
             IProgress<DownloadProgress> octets = new Progress<DownloadProgress>(p => Appliquer(p));
 
-            // Étape 1 — Préparation + Transfert + Vérification
+            // Préparation + Transfert + Vérification
             await _service.RefreshAsync(etapes, octets, _travail.Token);
 
             // Le launcher s'est-il remplacé ?
@@ -161,10 +161,10 @@ namespace Jalvivex.Launcher.ViewModels
                 // version update below instead of returning.
                 try
                 {
-                    // ÉTAPE 2 — Mise à jour du launcher : on passe la main et on quitte.
+                    // Mise à jour du launcher : on passe la main et on quitte.
                     LauncherUpdater.HandOff(_service.UpdateReady);
                     Application.Current?.Shutdown();
-                    return; // le script relancera la nouvelle version
+                    return; // l'updater relancera la nouvelle version
                 }
                 catch (Exception ex)
                 {
