@@ -66,7 +66,7 @@ public sealed class LauncherUpdater
             return new UpdateCheck(false, null, ex.Message);
         }
 
-        if (!_verifier.TryVerify(descriptor, signature, out string reason))
+        if (!_verifier.TryVerify(descriptor, signature, out string? reason))
             return new UpdateCheck(false, null, "signature refusee: " + reason);
 
         var release = JsonSerializer.Deserialize<LauncherRelease>(descriptor);
@@ -99,8 +99,7 @@ public sealed class LauncherUpdater
         {
             response.EnsureSuccessStatusCode();
             await using var file = File.Create(archive);
-            Stream network = await response.Content.ReadAsStreamAsync(cancellation);
-            await using (network)
+            await using (Stream network = await response.Content.ReadAsStreamAsync(cancellation))
             {
                 var buffer = new byte[256 * 1024];
                 long done = 0;
@@ -187,7 +186,7 @@ public sealed class LauncherUpdater
         }
 
         string updaterExe = Path.Combine(runnerCopy, "JalvivexUpdater.exe");
-        var sourceArg = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = updaterExe,
             WorkingDirectory = runnerCopy,
@@ -195,19 +194,18 @@ public sealed class LauncherUpdater
             CreateNoWindow = true,
         };
         // ArgumentList quotes each value, so paths with spaces reach the updater intact.
-        sourceArg.ArgumentList.Add("--source=" + stagedDirectory);
-        sourceArg.ArgumentList.Add("--target=" + installDir);
+        startInfo.ArgumentList.Add("--source=" + stagedDirectory);
+        startInfo.ArgumentList.Add("--target=" + installDir);
         // The updater gets our process id so it can wait for this launcher to exit before
         // replacing files.
-        sourceArg.ArgumentList.Add("--pid=" + Environment.ProcessId);
-        sourceArg.ArgumentList.Add("--relaunch=" + Path.Combine(installDir, "Jalvivex.Launcher.exe"));
-        var started = System.Diagnostics.Process.Start(sourceArg);
+        startInfo.ArgumentList.Add("--pid=" + Environment.ProcessId);
+        startInfo.ArgumentList.Add("--relaunch=" + Path.Combine(installDir, "Jalvivex.Launcher.exe"));
+        var updater = Process.Start(startInfo);
 
         // Le passage de main est vérifiable : si l'updater meurt tout de suite, le launcher ne doit pas le
         // croire sur parole.
-        if (started == null)
+        if (updater == null)
             throw new InvalidOperationException("l'updater n'a pas demarre");
-        var updater = started;
         // Exiting within 1.5 s is treated as a failed start; still running after that counts as a
         // successful hand-off.
         if (updater.WaitForExit(milliseconds: 1500))
