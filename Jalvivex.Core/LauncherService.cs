@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using System.Net.Http;
 using Jalvivex.Core.Crypto;
 using Jalvivex.Core.Diagnostics;
 using Jalvivex.Core.Download;
 using Jalvivex.Core.Install;
 using Jalvivex.Core.Manifest;
+using Jalvivex.Core.Paths;
 using Jalvivex.Core.State;
 using Jalvivex.Core.Update;
 using Jalvivex.Core.Verify;
@@ -289,7 +291,7 @@ public sealed class LauncherService : IDisposable
     /// <summary>
     /// Lance le jeu en argument list brut. Leve si l'executable n'est pas resolu.
     /// </summary>
-    public System.Diagnostics.Process Launch()
+    public Process Launch()
     {
         // Launch needs both a loaded manifest and a state that permits launching, so a failed
         // refresh keeps the previous manifest unusable.
@@ -299,13 +301,13 @@ public sealed class LauncherService : IDisposable
 
         // The executable path comes from the manifest and is resolved under ClientRoot, so it
         // cannot point outside the client directory.
-        var executable = Jalvivex.Core.Paths.ClientPath.ResolveUnderRoot(_options.ClientRoot, manifest.Executable.Path);
+        var executable = ClientPath.ResolveUnderRoot(_options.ClientRoot, manifest.Executable.Path);
         if (!File.Exists(executable))
         {
             throw new FileNotFoundException("executable introuvable", executable);
         }
 
-        var startInfo = new System.Diagnostics.ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = executable,
             WorkingDirectory = _options.ClientRoot,
@@ -319,7 +321,7 @@ public sealed class LauncherService : IDisposable
             startInfo.ArgumentList.Add(arg);
         }
 
-        return System.Diagnostics.Process.Start(startInfo) ?? throw new InvalidOperationException("demarrage impossible");
+        return Process.Start(startInfo) ?? throw new InvalidOperationException("demarrage impossible");
     }
 #pragma warning restore CA1416
 
@@ -348,7 +350,7 @@ public sealed class LauncherService : IDisposable
         InsufficientSpaceException => ErrorCode.DiskFull,
         InstallException => ErrorCode.RollbackPerformed,
         ManifestException => ErrorCode.ManifestMalformed,
-        Jalvivex.Core.Paths.InvalidPathException => ErrorCode.ManifestPathRejected,
+        InvalidPathException => ErrorCode.ManifestPathRejected,
         UnauthorizedAccessException => ErrorCode.PermissionDenied,
         HttpRequestException => ErrorCode.NetworkUnreachable,
         TaskCanceledException => ErrorCode.NetworkTimeout,

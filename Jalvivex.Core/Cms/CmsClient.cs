@@ -59,7 +59,7 @@ namespace Jalvivex.Core.Cms
 
                 // A max of zero or less yields an empty list; fewer items than max are returned as
                 // they are.
-                return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(all, max));
+                return all.Take(max).ToList();
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is JsonException || ex is TaskCanceledException)
             {
