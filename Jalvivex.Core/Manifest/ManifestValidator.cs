@@ -16,7 +16,7 @@ public static class ManifestValidator
     {
         var problems = new List<string>();
 
-        if (manifest.SchemaVersion != 1)
+        if (manifest.SchemaVersion != ReleaseManifest.SupportedSchemaVersion)
             problems.Add($"schema {manifest.SchemaVersion} non supporte");
 
         if (!manifest.BaseUrl.StartsWith("https://", StringComparison.Ordinal))
