@@ -59,13 +59,13 @@ public sealed class Installer(string root, ReleaseManifest manifest)
             {
                 foreach (ChunkEntry chunk in entry.Chunks)
                 {
-                    string object_ = ObjectFile("chunks", chunk.Sha256);
-                    if (!File.Exists(object_))
+                    string objectFile = ObjectFile("chunks", chunk.Sha256);
+                    if (!File.Exists(objectFile))
                     {
                         throw new InstallException("chunk absent: " + chunk.Sha256);
                     }
 
-                    using FileStream input = File.OpenRead(object_);
+                    using FileStream input = File.OpenRead(objectFile);
                     // Chunks are appended in manifest order; their concatenation must hash to the
                     // file's Sha256.
                     input.CopyTo(output);
@@ -73,13 +73,13 @@ public sealed class Installer(string root, ReleaseManifest manifest)
             }
             else
             {
-                string object_ = ObjectFile("files", entry.Sha256);
-                if (!File.Exists(object_))
+                string objectFile = ObjectFile("files", entry.Sha256);
+                if (!File.Exists(objectFile))
                 {
                     throw new InstallException("objet absent: " + entry.Sha256);
                 }
 
-                using FileStream input = File.OpenRead(object_);
+                using FileStream input = File.OpenRead(objectFile);
                 input.CopyTo(output);
             }
         }
