@@ -19,7 +19,7 @@ namespace Jalvivex.Launcher.ViewModels
     public sealed class MainViewModel : INotifyPropertyChanged
     {
         private readonly LauncherStateMachine _machine;
-        private readonly LauncherService _service;
+        private readonly LauncherService? _service;
         private readonly CmsClient? _cms;
         private CancellationTokenSource? _travail;
 
