@@ -25,9 +25,9 @@ public sealed class LauncherTests : IDisposable
         public void Report(T value) => action(value);
     }
 
-    private static (string, byte[]) File_(string path, string content) => (path, Encoding.UTF8.GetBytes(content));
+    private static (string, byte[]) TextFile(string path, string content) => (path, Encoding.UTF8.GetBytes(content));
 
-    private static (string, byte[]) Random_(string path, int size) => (path, Random.Shared.GetItems(new byte[256].Select((_, i) => (byte)i).ToArray(), size));
+    private static (string, byte[]) RandomFile(string path, int size) => (path, Random.Shared.GetItems(new byte[256].Select((_, i) => (byte)i).ToArray(), size));
 
     private static async Task<(bool Ok, List<LauncherState> States)> RefreshAsync(LauncherService service,
         IProgress<DownloadProgress>? download = null, CancellationToken cancellation = default)
@@ -50,7 +50,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task FirstInstallOfAnEmptyFolderDownloadsTheReleaseAndIsReady()
     {
-        var release = _channel.Files("r1", File_("game.sh", Game), Random_("data/big.pak", 10_000), File_("readme.txt", "bonjour"));
+        var release = _channel.Files("r1", TextFile("game.sh", Game), RandomFile("data/big.pak", 10_000), TextFile("readme.txt", "bonjour"));
         _channel.Publish(release, "r1");
         using var service = new LauncherService(_channel.Options());
 
@@ -67,7 +67,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task CorruptedFileIsRepaired()
     {
-        var release = _channel.Files("r1", File_("game.sh", Game), Random_("data/big.pak", 10_000));
+        var release = _channel.Files("r1", TextFile("game.sh", Game), RandomFile("data/big.pak", 10_000));
         _channel.Publish(release, "r1");
         using var service = new LauncherService(_channel.Options());
         Assert.True(await service.RefreshAsync());
@@ -83,13 +83,13 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task NewerReleaseReplacesChangedFilesRemovesObsoleteOnesAndKeepsPreservedOnes()
     {
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game), File_("a.txt", "v1"), File_("old.dll", "old")), "r1");
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game), TextFile("a.txt", "v1"), TextFile("old.dll", "old")), "r1");
         using var service = new LauncherService(_channel.Options());
         Assert.True(await service.RefreshAsync());
         var user = Directory.CreateDirectory(Path.Combine(_channel.ClientRoot, "user")).FullName;
         File.WriteAllText(Path.Combine(user, "settings.ini"), "mine");
         File.WriteAllText(Path.Combine(user, "cache.tmp"), "cache");
-        _channel.Publish(_channel.Files("r2", File_("game.sh", Game), File_("a.txt", "v2")), "r2",
+        _channel.Publish(_channel.Files("r2", TextFile("game.sh", Game), TextFile("a.txt", "v2")), "r2",
             obsolete: ["*.dll", "user/*"], preserve: ["user/settings.ini"]);
 
         Assert.True(await service.RefreshAsync());
@@ -104,7 +104,7 @@ public sealed class LauncherTests : IDisposable
     public async Task PausedDownloadResumesFromItsPartialObject()
     {
         const int size = 8 * 1024 * 1024;
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game), Random_("data/big.pak", size)), "r1", chunkSize: 2 * size);
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game), RandomFile("data/big.pak", size)), "r1", chunkSize: 2 * size);
         using var service = new LauncherService(_channel.Options());
         using var pause = new CancellationTokenSource();
 
@@ -128,7 +128,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task LaunchRunsTheExecutableInTheClientFolderWithItsAllowedArgs()
     {
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game)), "r1");
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game)), "r1");
         using var service = new LauncherService(_channel.Options());
         Assert.True(await service.RefreshAsync());
         File.SetUnixFileMode(Path.Combine(_channel.ClientRoot, "game.sh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
@@ -143,8 +143,8 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task NewerLauncherIsStagedAndTheMachineWaitsForTheLauncherUpdate()
     {
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game)), "r1");
-        var launcher = _channel.Files("launcher", File_("Jalvivex.Launcher.exe", "launcher 2"), File_("updater/JalvivexUpdater.exe", "updater 2"));
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game)), "r1");
+        var launcher = _channel.Files("launcher", TextFile("Jalvivex.Launcher.exe", "launcher 2"), TextFile("updater/JalvivexUpdater.exe", "updater 2"));
         Channel.PublishLauncher(launcher, _channel.Folder, _channel.KeyFile, _channel.Url, "2.0.0");
         using var service = new LauncherService(_channel.Options());
 
@@ -158,7 +158,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task LauncherZipWhoseHashDoesNotMatchIsRefusedAndNotExtracted()
     {
-        var launcher = _channel.Files("launcher", File_("Jalvivex.Launcher.exe", "launcher 3"));
+        var launcher = _channel.Files("launcher", TextFile("Jalvivex.Launcher.exe", "launcher 3"));
         Channel.PublishLauncher(launcher, _channel.Folder, _channel.KeyFile, _channel.Url, "3.0.0");
         var updater = new LauncherUpdater(_channel.Url, Channel.PublicKey(_channel.KeyFile), new Version(1, 0, 0));
         var release = (await updater.CheckAsync()).Release! with { Version = "3.0.0-" + Guid.NewGuid().ToString("N"), Sha256 = new string('0', 64) };
@@ -192,7 +192,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task ManifestSignedByAnotherKeyIsRefusedAndNothingIsInstalled()
     {
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game)), "r1");
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game)), "r1");
         var otherKey = Channel.PublicKey(Path.Combine(_channel.ClientRoot + "-keys", "other.key"));
         using var service = new LauncherService(_channel.Options(publicKey: otherKey));
 
@@ -223,7 +223,7 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(ErrorCode.NetworkTimeout, await Refresh(_channel.Options(channelUrl: $"https://127.0.0.1:{port}"),
             new HttpClient { Timeout = TimeSpan.FromSeconds(1) }));
 
-        _channel.Publish(_channel.Files("r1", File_("game.sh", Game), File_("a.txt", "absent du serveur")), "r1");
+        _channel.Publish(_channel.Files("r1", TextFile("game.sh", Game), TextFile("a.txt", "absent du serveur")), "r1");
         foreach (var obj in Directory.GetFiles(Path.Combine(_channel.Folder, "files"), "*", SearchOption.AllDirectories))
             if (File.ReadAllText(obj) == "absent du serveur") File.Delete(obj);
         Assert.Equal(ErrorCode.CdnObjectMissing, await Refresh(_channel.Options()));
